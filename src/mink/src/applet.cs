@@ -300,5 +300,6 @@ public partial class MinkApplet : Gnome.PanelApplet {
         mAboutDialog.Website = "http://mink.example/";
         
         mAboutDialog.Run ();
+        mAboutDialog.Destroy ();
 	}
 };
