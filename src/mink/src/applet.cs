@@ -24,6 +24,8 @@ public partial class MinkApplet : Gnome.PanelApplet {
 	Gtk.Tooltips mTips;
 	Gtk.Window mPreferencesDialog;
 	Gtk.AboutDialog mAboutDialog;
+	/* held so that the timer is not collected */
+	Timer mTimer;
 	
 	enum inklevel_type {
 		RESPONSE_INVALID,
@@ -162,6 +164,7 @@ public partial class MinkApplet : Gnome.PanelApplet {
         TimerCallback timerCallback = new TimerCallback( TimerRefresh );
         Timer timer = new Timer(timerCallback, t, 60000, 60000);
         t.timer = timer;
+        mTimer = timer;
 		
 		// Run it once at first
 		mInstance = this;
