@@ -224,7 +224,7 @@ public partial class MinkApplet : Gnome.PanelApplet {
         // First create our spin button to select the port number 
 		SpinButton spin1 = new SpinButton (0, 10, 1);
         spin1.Value = mPortnumber;
-		spin1.ValueChanged += new EventHandler (OutputValue);
+		spin1.ValueChanged += new EventHandler (OnPortnumberChanged);
 		hbox1.PackEnd(spin1);
 
         Label lbl1 = new Label("Device number");
@@ -236,7 +236,7 @@ public partial class MinkApplet : Gnome.PanelApplet {
         // First create our spin button to select the update interval 
 		SpinButton spin2 = new SpinButton (1, 10, 1);
         spin2.Value = mMinsToUpdate;
-		spin2.ValueChanged += new EventHandler (OutputValue2);
+		spin2.ValueChanged += new EventHandler (OnMinsToUpdateChanged);
 		hbox2.PackEnd(spin2);
 		Label lbl2 = new Label("Minutes to update");
 		hbox2.PackEnd(lbl2);
@@ -254,7 +254,7 @@ public partial class MinkApplet : Gnome.PanelApplet {
 		mPreferencesDialog.ShowAll ();
 	}
 	
-	private void OutputValue(object source, EventArgs args)
+	private void OnPortnumberChanged(object source, EventArgs args)
 	{
 		SpinButton spin = source as SpinButton;
 		mPortnumber = spin.ValueAsInt;
@@ -263,7 +263,7 @@ public partial class MinkApplet : Gnome.PanelApplet {
 		UpdateInkLevel();
 	}
 
-	private void OutputValue2(object source, EventArgs args)
+	private void OnMinsToUpdateChanged(object source, EventArgs args)
 	{
 		SpinButton spin = source as SpinButton;
 		mMinsToUpdate = spin.ValueAsInt;
