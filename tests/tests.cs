@@ -1,4 +1,4 @@
-// Mink's tests, one a job, through the applet as MinkApplet.Main joins it.
+// Mink's tests: they start the applet through MinkApplet.Main and use it as its user would.
 using System;
 using System.IO;
 using System.Reflection;
